@@ -1,0 +1,15 @@
+CREATE TABLE BOCONFIGS (PARNAME varchar(50) NOT NULL, PARVALUE varchar(500));
+CREATE TABLE DRIVSERV (PARNAME varchar(50) NOT NULL, PARVALUE varchar(500));
+CREATE TABLE MSTER (TERTER int NOT NULL, TERPAR varchar(50) NOT NULL, TERVAL varchar(500));
+CREATE TABLE MSUSR (USRUSR varchar(50) NOT NULL, USRVND varchar(50) NOT NULL, USRTER int, USRAllRecords int, USRLastSyncYearDash int, USRLastSyncMonthDash int);
+CREATE TABLE MSSYNC (SYNUSR varchar(50) NOT NULL, SYNTABLE varchar(50) NOT NULL, SYNSTATE varchar(50), SYNDELETE varchar(8000), SYNSELECT varchar(8000), SYNERROR varchar(8000));
+CREATE TABLE MSUSRTAB (UTUSR varchar(50) NOT NULL, UTTABLE varchar(50) NOT NULL);
+CREATE TABLE BOERPTableDefs (TDVersion varchar(10) NOT NULL, TDTableID varchar(50) NOT NULL, TDERP int NOT NULL, TDNSQL int NOT NULL, TDConnection int, TDSQLText varchar(8000));
+CREATE TABLE BOERPFieldMaps (FMVersion varchar(10) NOT NULL, FMERP int NOT NULL, FMTableID varchar(50) NOT NULL, FMField varchar(50) NOT NULL, FMERPField varchar(500));
+CREATE TABLE MSLOG (LOGTER int, LOGSTAMP varchar(20), LOGORDER int, LOGTEXT varchar(1000), LOGDETAIL varchar(8000), LOGSQL varchar(8000), LOGSTATUS int, LOGERROR int, LOGTYPE int);
+CREATE TABLE BOMSETA (ETACLI varchar(50), ETAANO varchar(4), ETAMES varchar(2), ETAART varchar(50), ETAQTD decimal(18,4), ETAVAL decimal(18,4), ETAACL varchar(50), ETAVND varchar(50));
+CREATE TABLE BOMSEST (ESTCLI varchar(50), ESTANO varchar(4), ESTMES varchar(2), ESTVLF decimal(18,4), ESTACL varchar(50), ESTVND varchar(50));
+CREATE TABLE BOMSOBJ (OBJDTI varchar(8), OBJDTF varchar(8), OBJDSC varchar(200), OBJVOB decimal(18,4), OBJVAT decimal(18,4), OBJACL varchar(50), OBJVND varchar(50));
+CREATE TABLE MSSVERSIONS (VSVersion varchar(10) NOT NULL, VSDescription varchar(200));
+CREATE TABLE MSSTABLES (TBVersion varchar(10) NOT NULL, TBTableID varchar(50) NOT NULL);
+CREATE TABLE MSSFIELDS (FDVersion varchar(10) NOT NULL, FDTableID varchar(50) NOT NULL, FDIdx int NOT NULL, FDField varchar(50) NOT NULL, FDType char(1) NOT NULL, FDSize int, FDKey int);
