@@ -32,10 +32,6 @@ namespace Driver_Dashboard
 {
     public partial class MainWindow : Window
     {
-        /// <summary>
-        /// Nothing in this file changes iErrorCode, so every EndProcess(iErrorCode) here exits with
-        /// 0.
-        /// </summary>
         private static int iErrorCode = 0;
         private static string sMsg = "";
         private static int iLogOrder = 0;
@@ -206,7 +202,7 @@ namespace Driver_Dashboard
                                 cDriver.pAddLog(cDatabase.iSyncTerminal, sLogStamp, String.Format(GetResourceString("ErrMsg_ReadingInfo"), drTable["TDTableID"].ToString()), e1.Message, "", cDatabase.LogStatus.error, 0, cDatabase.iLogType, ref sMsg);
                                 // A failing table is logged and gets error code 102, but the loop
                                 // goes on with the next table.
-                                cDatabase.iErrorCode = 102;
+                                iErrorCode = 102;
                             }
                         }//end foreach (drTable)
                     }
@@ -924,7 +920,7 @@ namespace Driver_Dashboard
             {
                 cDatabase.pWriteException("Loading : " + ee.Message);
                 // Error code 100 marks a failure while loading the configuration.
-                cDatabase.iErrorCode = 100;
+                iErrorCode = 100;
                 return false;
             }
         }
