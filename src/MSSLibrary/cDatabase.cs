@@ -204,10 +204,18 @@ namespace MSSDatabase
 
         public static DataTable BO_RunQryWithResult(string sSQL, out string sMsg)
         {
+            return pBOQuery(sSQL, out sMsg);
+        }
+
+        /// <summary>
+        /// Consulta ao BackOffice com os valores como parâmetros; null e sMsg em caso de erro
+        /// </summary>
+        internal static DataTable pBOQuery(string sSQL, out string sMsg, params object[] aValues)
+        {
             sMsg = "";
             try
             {
-                return pFillTable(pCommand(BO_Database, sSQL), "");
+                return pFillTable(pCommand(BO_Database, sSQL, aValues), "");
             }
             catch (Exception ex)
             {
@@ -316,8 +324,7 @@ namespace MSSDatabase
             sMsg = "";
             try
             {
-                DbCommand dbCommand = dbConnection.CreateCommand();
-                dbCommand.CommandText = sSQL;
+                DbCommand dbCommand = pCommand(dbConnection, sSQL);
                 dbCommand.Transaction = dbTransaction;
 
                 if (!bReader)

@@ -22,23 +22,6 @@ namespace MSSDriver
         public static DataTable dtTableDefs = null;
         public static DataTable dtFieldMaps = null;
 
-        /// <summary>
-        /// Consulta ao BackOffice com os valores como parâmetros; null e sMsg em caso de erro
-        /// </summary>
-        private static DataTable pBOQuery(string sSQL, ref string sMsg, params object[] aValues)
-        {
-            sMsg = "";
-            try
-            {
-                return cDatabase.pFillTable(cDatabase.pCommand(cDatabase.BO_Database, sSQL, aValues), "");
-            }
-            catch (Exception ex)
-            {
-                sMsg = ex.Message;
-                return null;
-            }
-        }
-
         private static void pBOExecute(string sSQL, ref string sMsg, params object[] aValues)
         {
             sMsg = "";
@@ -57,7 +40,7 @@ namespace MSSDriver
         /// </summary>
         public static void pLoadBOConfigs(ref string sMsg)
         {
-            DataTable dtConfigs = pBOQuery("SELECT PARNAME, PARVALUE FROM BOCONFIGS", ref sMsg);
+            DataTable dtConfigs = cDatabase.pBOQuery("SELECT PARNAME, PARVALUE FROM BOCONFIGS", out sMsg);
             if (dtConfigs == null)
                 return;
 
@@ -74,7 +57,7 @@ namespace MSSDriver
         /// </summary>
         public static void pLoadSalesman(ref string sMsg)
         {
-            dtDrvSalesmans = pBOQuery("SELECT * FROM MSUSR", ref sMsg);
+            dtDrvSalesmans = cDatabase.pBOQuery("SELECT * FROM MSUSR", out sMsg);
             if (dtDrvSalesmans == null)
                 return;
 
@@ -92,7 +75,7 @@ namespace MSSDriver
         /// </summary>
         public static DataRow pGetCurrentSalesmanByTerm(ref string sMsg)
         {
-            DataTable dtSalesman = pBOQuery("SELECT * FROM MSUSR WHERE USRUSR = ? AND USRVND = ? AND USRTER > 0", ref sMsg, cDatabase.sUser, cDatabase.sSalesMan);
+            DataTable dtSalesman = cDatabase.pBOQuery("SELECT * FROM MSUSR WHERE USRUSR = ? AND USRVND = ? AND USRTER > 0", out sMsg, cDatabase.sUser, cDatabase.sSalesMan);
             if (dtSalesman == null)
                 return null;
 
@@ -108,13 +91,12 @@ namespace MSSDriver
 
         public static void pLoadSalesmanSync(out string sMsg)
         {
-            sMsg = "";
-            dtSalesmanSync = pBOQuery("SELECT * FROM MSSYNC WHERE SYNUSR = ?", ref sMsg, cDatabase.sUser);
+            dtSalesmanSync = cDatabase.pBOQuery("SELECT * FROM MSSYNC WHERE SYNUSR = ?", out sMsg, cDatabase.sUser);
         }
 
         public static void pLoadSalesmanTables(ref string sMsg)
         {
-            dtSalesmanTables = pBOQuery("SELECT * FROM MSUSRTAB WHERE UTUSR = ?", ref sMsg, cDatabase.sUser);
+            dtSalesmanTables = cDatabase.pBOQuery("SELECT * FROM MSUSRTAB WHERE UTUSR = ?", out sMsg, cDatabase.sUser);
         }
 
         /// <summary>
