@@ -95,6 +95,7 @@ namespace Driver_Dashboard
                 if (!pConnectAndLoadConfigurations())
                 {
                     cDatabase.pWriteException("error load Configurations");
+                    iErrorCode = 100;
                     EndProcess(iErrorCode);
                 }
 
@@ -110,6 +111,7 @@ namespace Driver_Dashboard
                     if (!cDatabase.ERP_Connect(ref sMsg))
                     {
                         cDriver.pAddLog(cDatabase.iSyncTerminal, sLogStamp, String.Format(GetResourceString("ErrMsg_ConnectERPDB"), sMsg), "", "", cDatabase.LogStatus.error, 0, cDatabase.iLogType, ref sMsg);
+                        iErrorCode = 1;
                         EndProcess(iErrorCode);
                     }
                     cDriver.pAddLog(cDatabase.iSyncTerminal, sLogStamp, GetResourceString("InfMsg_Connected"), "", "", cDatabase.LogStatus.info, 0, cDatabase.iLogType, ref sMsg);
@@ -208,7 +210,7 @@ namespace Driver_Dashboard
                     }
                     catch (Exception)
                     {
-                        EndProcess(iErrorCode);
+                        EndProcess(1);
                     }
                     //Process Exit
                     sMsgError = "Erro ao integrar: " + sMsg;
@@ -219,9 +221,9 @@ namespace Driver_Dashboard
             catch (Exception ee)
             {
                 sMsg = ee.Message;
-                // Any unexpected error ends the process with code 0, the same code as a normal
-                // end, so the last dashboard sync stamp is still written.
-                EndProcess(0);
+                // Any unexpected error ends the process with code 1, so the state is saved and the
+                // last dashboard sync stamp is not written.
+                EndProcess(1);
             }
         }
 
@@ -348,6 +350,8 @@ namespace Driver_Dashboard
                                     drODBCCash.GetValues(values);
 
                                     sInsertValues = cDriver.pCreateInsertValuesToPDASB(dvFields, sTableID, values, dtDataTable, ref sMsg, true, ref dtPocData, sLogStamp, bOnlyFamilies, false, false);
+                                    if (sMsg != "")
+                                        throw new Exception(sMsg);
 
                                     // The delete template is copied into sInsertDeleteValues on
                                     // every row because the call below completes it in place
@@ -415,6 +419,8 @@ namespace Driver_Dashboard
                                     drODBC.GetValues(values);
 
                                     sInsertValues = cDriver.pCreateInsertValuesToPDASB(dvFields, sTableID, values, dtDataTable, ref sMsg, true, ref dtPocData, sLogStamp, bOnlyFamilies, false, false);
+                                    if (sMsg != "")
+                                        throw new Exception(sMsg);
 
                                     sInsertDeleteValues = sInsertDeleteSql;
                                     cDriver.pCreateInsertDeleteValuesToPDASB(dvFields, sTableID, values, dtDataTable, ref sMsg, ref sInsertDeleteValues);
@@ -464,6 +470,8 @@ namespace Driver_Dashboard
                                     drODBCAlternate.GetValues(values);
 
                                     sInsertValues = cDriver.pCreateInsertValuesToPDASB(dvFields, sTableID, values, dtDataTable, ref sMsg, true, ref dtPocData, sLogStamp, bOnlyFamilies, false, false);
+                                    if (sMsg != "")
+                                        throw new Exception(sMsg);
 
                                     sInsertDeleteValues = sInsertDeleteSql;
                                     cDriver.pCreateInsertDeleteValuesToPDASB(dvFields, sTableID, values, dtDataTable, ref sMsg, ref sInsertDeleteValues);
@@ -521,6 +529,8 @@ namespace Driver_Dashboard
                                     drOLDBCash.GetValues(values);
 
                                     sInsertValues = cDriver.pCreateInsertValuesToPDASB(dvFields, sTableID, values, dtDataTable, ref sMsg, true, ref dtPocData, sLogStamp, bOnlyFamilies, false, false);
+                                    if (sMsg != "")
+                                        throw new Exception(sMsg);
 
                                     sInsertDeleteValues = sInsertDeleteSql;
                                     cDriver.pCreateInsertDeleteValuesToPDASB(dvFields, sTableID, values, dtDataTable, ref sMsg, ref sInsertDeleteValues);
@@ -570,6 +580,8 @@ namespace Driver_Dashboard
                                     drOLDB.GetValues(values);
 
                                     sInsertValues = cDriver.pCreateInsertValuesToPDASB(dvFields, sTableID, values, dtDataTable, ref sMsg, true, ref dtPocData, sLogStamp, bOnlyFamilies, false, false);
+                                    if (sMsg != "")
+                                        throw new Exception(sMsg);
 
                                     sInsertDeleteValues = sInsertDeleteSql;
                                     cDriver.pCreateInsertDeleteValuesToPDASB(dvFields, sTableID, values, dtDataTable, ref sMsg, ref sInsertDeleteValues);
@@ -624,6 +636,8 @@ namespace Driver_Dashboard
                                     drOLDBAlternate.GetValues(values);
 
                                     sInsertValues = cDriver.pCreateInsertValuesToPDASB(dvFields, sTableID, values, dtDataTable, ref sMsg, true, ref dtPocData, sLogStamp, bOnlyFamilies, false, false);
+                                    if (sMsg != "")
+                                        throw new Exception(sMsg);
 
                                     sInsertDeleteValues = sInsertDeleteSql;
                                     cDriver.pCreateInsertDeleteValuesToPDASB(dvFields, sTableID, values, dtDataTable, ref sMsg, ref sInsertDeleteValues);
@@ -761,8 +775,11 @@ namespace Driver_Dashboard
             catch (Exception ee)
             {
                 // All errors end up in sMsg with the export query appended; the caller treats any
-                // non-empty sMsg as a failure for this table.
+                // non-empty sMsg as a failure for this table. A reader left open is closed.
                 sMsg = ee.Message + "\r\n" + sSelectSQL;
+                foreach (DbDataReader drOpen in new DbDataReader[] { drODBC, drOLDB, drODBCCash, drOLDBCash, drODBCAlternate, drOLDBAlternate })
+                    if (drOpen != null)
+                        drOpen.Close();
             }
         }
 
@@ -822,7 +839,7 @@ namespace Driver_Dashboard
                 //Procurar a versão do SW nas versões do MSS
                 DataView dvAux = new DataView(cDefinitions.dtMSSVersions, "VSVersion = " + cStrings.sysQuotedStr(sMSSProductVersion), "", DataViewRowState.CurrentRows);
                 // When the product version is not among the MSS versions the load fails without a
-                // log message and without an error code.
+                // log message.
                 if (dvAux.Count == 0)
                     return false;
 
