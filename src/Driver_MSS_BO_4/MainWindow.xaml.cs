@@ -184,8 +184,8 @@ namespace Driver_MSS_BO_4
                     sDelOBJ = sDelOBJ + " AND CONVERT(datetime, OBJDTI) >= CONVERT(varchar(8), CONVERT(datetime, cast((CASE WHEN [VENDLASTMONTHDASH] = 1 THEN ([VENDLASTYEARDASH]-1) ELSE [VENDLASTYEARDASH] END) as varchar(4)) + ";
                     // The inner CASE maps month 1 to 12 and any other month m to m-1. Months below
                     // 10 get a leading '0' so the yyyymmdd string always has eight digits.
-                    sDelOBJ = sDelOBJ + " CASE WHEN (CASE WHEN [VENDLASTMONTHDASH] = 12 THEN 1 WHEN [VENDLASTMONTHDASH]=1 THEN 12 ELSE ([VENDLASTMONTHDASH]-1) END) < 10 THEN ('0' + CAST((CASE WHEN [VENDLASTMONTHDASH] = 12 THEN 1 WHEN [VENDLASTMONTHDASH]=1 THEN 12 ELSE ([VENDLASTMONTHDASH]-1) END) AS VARCHAR(2))) ";
-                    sDelOBJ = sDelOBJ + " WHEN (CASE WHEN [VENDLASTMONTHDASH] = 12 THEN 1 WHEN [VENDLASTMONTHDASH]=1 THEN 12 ELSE ([VENDLASTMONTHDASH]-1) END) >= 10 THEN (CAST((CASE WHEN [VENDLASTMONTHDASH] = 12 THEN 1 WHEN [VENDLASTMONTHDASH]=1 THEN 12 ELSE ([VENDLASTMONTHDASH]-1) END) AS VARCHAR(2))) END + '01'),112) ";
+                    sDelOBJ = sDelOBJ + " CASE WHEN (CASE WHEN [VENDLASTMONTHDASH]=1 THEN 12 ELSE ([VENDLASTMONTHDASH]-1) END) < 10 THEN ('0' + CAST((CASE WHEN [VENDLASTMONTHDASH]=1 THEN 12 ELSE ([VENDLASTMONTHDASH]-1) END) AS VARCHAR(2))) ";
+                    sDelOBJ = sDelOBJ + " WHEN (CASE WHEN [VENDLASTMONTHDASH]=1 THEN 12 ELSE ([VENDLASTMONTHDASH]-1) END) >= 10 THEN (CAST((CASE WHEN [VENDLASTMONTHDASH]=1 THEN 12 ELSE ([VENDLASTMONTHDASH]-1) END) AS VARCHAR(2))) END + '01'),112) ";
 
                     cAppUtils.sMSETA.Clear();
                     cAppUtils.sMSEST.Clear();
@@ -195,6 +195,7 @@ namespace Driver_MSS_BO_4
                     // ERP code and TDNSQL 99. A missing row leaves the select empty, and that
                     // table is then skipped.
                     System.Data.DataTable dtQry = MSSDatabase.cDatabase.BO_RunQryWithResult("SELECT TDSQLText FROM BOERPTableDefs WHERE TDVersion = 'MS50' AND TDTableID = 'ETA' AND TDERP = " + MSSDatabase.cDatabase.pGetParValue("CFGERPCode") + " AND TDNSQL = 99", out sMsg);
+                    if (sMsg != "") throw new Exception(sMsg);
                     if (dtQry != null && dtQry.Rows.Count > 0)
                     {
                         cAppUtils.sMSETA.AppendLine(dtQry.Rows[0][0].ToString());
@@ -202,6 +203,7 @@ namespace Driver_MSS_BO_4
 
                     dtQry = null;
                     dtQry = MSSDatabase.cDatabase.BO_RunQryWithResult("SELECT TDSQLText FROM BOERPTableDefs WHERE TDVersion = 'MS50' AND TDTableID = 'EST' AND TDERP = " + MSSDatabase.cDatabase.pGetParValue("CFGERPCode") + " AND TDNSQL = 99", out sMsg);
+                    if (sMsg != "") throw new Exception(sMsg);
                     if (dtQry != null && dtQry.Rows.Count > 0)
                     {
                         cAppUtils.sMSEST.AppendLine(dtQry.Rows[0][0].ToString());
@@ -209,6 +211,7 @@ namespace Driver_MSS_BO_4
 
                     dtQry = null;
                     dtQry = MSSDatabase.cDatabase.BO_RunQryWithResult("SELECT TDSQLText FROM BOERPTableDefs WHERE TDVersion = 'MS50' AND TDTableID = 'OBJ' AND TDERP = " + MSSDatabase.cDatabase.pGetParValue("CFGERPCode") + " AND TDNSQL = 99", out sMsg);
+                    if (sMsg != "") throw new Exception(sMsg);
 
                     if (dtQry != null && dtQry.Rows.Count > 0)
                     {
@@ -770,6 +773,7 @@ namespace Driver_MSS_BO_4
             {
                 string sSql = "Select PocDocCC, ISNULL(Familia, 0) As Familia From DefDocs Where Codigo = 200";
                 dtPocData = MSSDatabase.cDatabase.ERP_LoadInfo(sSql, ref sMsg, "");
+                if (sMsg != "") throw new Exception(sMsg);
             }
 
             DataRow[] drDocs = dtPocData.Select("PocDocCC = " + nDocTipo);
