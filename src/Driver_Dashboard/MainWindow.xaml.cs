@@ -167,20 +167,20 @@ namespace Driver_Dashboard
 
                                 // These tables are emptied entirely before loading, and that flag
                                 // tells pLoadData to skip the per-row deletes.
-                                bool iolddumpstyle = false;
+                                bool bOldDumpStyle = false;
                                 switch(drTable["TDTableID"].ToString())
                                 {
                                     case "STMSART":
                                     case "STMSCLI":
                                     case "STMSDPN":
                                     case "STMSFAM":
-                                        iolddumpstyle = true;
+                                        bOldDumpStyle = true;
                                         break;
                                     default:
                                         break;
                                 }
 
-                                if (iolddumpstyle)
+                                if (bOldDumpStyle)
                                 {
                                     cDatabase.BO_RunQryNoResult("DELETE FROM " + drTable["TDTableID"].ToString(), out sMsg);
                                     // A failed delete stops this table before any rows are loaded,
@@ -192,9 +192,9 @@ namespace Driver_Dashboard
                                 // The cache flag is passed only when export type is "2" and
                                 // CFGNRecsCache is positive.
                                 if (cDatabase.pGetParValue("CFGExportType") == "2" && cConversions.sysStringToInt(cDatabase.pGetParValue("CFGNRecsCache")) > 0)
-                                    pLoadData(cDatabase.dvFieldsFromTable, sSelectSQL, drTable["TDTableID"].ToString(), 1, true, iBackupConnection, iolddumpstyle, out sMsg);
+                                    pLoadData(cDatabase.dvFieldsFromTable, sSelectSQL, drTable["TDTableID"].ToString(), 1, true, iBackupConnection, bOldDumpStyle, out sMsg);
                                 else
-                                    pLoadData(cDatabase.dvFieldsFromTable, sSelectSQL, drTable["TDTableID"].ToString(), 1, false, iBackupConnection, iolddumpstyle, out sMsg);
+                                    pLoadData(cDatabase.dvFieldsFromTable, sSelectSQL, drTable["TDTableID"].ToString(), 1, false, iBackupConnection, bOldDumpStyle, out sMsg);
 
                                 if (sMsg != "")
                                     throw new Exception(sMsg);
@@ -232,7 +232,7 @@ namespace Driver_Dashboard
         /*
          * Lê registos a partir da Origem de informação (BD, SQL, XML, Array)
          * */
-        private void pLoadData(DataView dvFields, String sSelectSQL, String sTableID, Int32 Flag, Boolean bCash, int iConnection, bool bDelete, out String sMsg)
+        private void pLoadData(DataView dvFields, String sSelectSQL, String sTableID, Int32 Flag, Boolean bCache, int iConnection, bool bDelete, out String sMsg)
         {
             // pLoadData runs the export query of one table and copies every row into the back
             // office as batched delete and insert scripts; it does not throw, errors come back
@@ -945,23 +945,23 @@ namespace Driver_Dashboard
         /*
          * Fim do Processo (gravação de configurações e saída)
          * */
-        private void EndProcess(int iPointerCriticalSection)
+        private void EndProcess(int iExitCode)
         {          
             
             cDriver.pAddLog(cDatabase.iSyncTerminal, sLogStamp, String.Format(GetResourceString("InfMsg_ToPDAEnd"), DateTime.Now.ToShortDateString(), DateTime.Now.ToLongTimeString()), "", "", cDatabase.LogStatus.info, 0, cDatabase.iLogType, ref sMsg);
 
             // A positive code saves the last sync state to the INI; only code 0 records the last
             // dashboard sync; the process then always exits with this code.
-            if (iPointerCriticalSection > 0)
+            if (iExitCode > 0)
                 //Grava no INI e na BD
                 GravaConfiguracoes();
 
-            if (iPointerCriticalSection == 0)
+            if (iExitCode == 0)
                 cDriver.pSetSalesmanLastDashboardTerSync(sLogStamp, ref sMsg);
 
             // Environment.Exit ends the process here, so no code after an EndProcess call ever
             // runs.
-            Environment.Exit(iPointerCriticalSection);
+            Environment.Exit(iExitCode);
         }
 
         private void ExitBtn_Click(object sender, RoutedEventArgs e)

@@ -50,13 +50,13 @@ namespace Driver_MSS_BO_4
         }
         string sCustomization = "";
 
-        private void EndProcess(Int32 iPointerCriticalSection)
+        private void EndProcess(Int32 iExitCode)
         {
             // Settings are saved only for a positive code, and the process then exits with that
             // code. Passing 0 exits without saving.
-            if (iPointerCriticalSection > 0)
+            if (iExitCode > 0)
                 cAppUtils.GravaConfiguracoes();
-            System.Environment.Exit(iPointerCriticalSection);
+            System.Environment.Exit(iExitCode);
         }
 
 
@@ -134,7 +134,7 @@ namespace Driver_MSS_BO_4
             syncrlb.Items.Add("Start");
 
             string sLastSQL = "";
-            bool bSyncSucess = true;
+            bool bSyncSuccess = true;
 
             try
             {
@@ -416,7 +416,7 @@ namespace Driver_MSS_BO_4
             }
             catch (Exception ex1)
             {
-                bSyncSucess = false;
+                bSyncSuccess = false;
 
                 sMSG = ex1.Message;
                 // An exception with an empty message still leaves a readable error in the list and
@@ -439,7 +439,7 @@ namespace Driver_MSS_BO_4
             {
                 // On success the stored last select, delete and query are cleared. On failure they
                 // are kept, together with the last SQL attempted, for diagnosis.
-                if (bSyncSucess)
+                if (bSyncSuccess)
                 {
                     synclb.Content = "Synchronization completed successfully";
                     synclb.Foreground = System.Windows.Media.Brushes.Green;
