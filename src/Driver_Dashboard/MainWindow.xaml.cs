@@ -77,7 +77,7 @@ namespace Driver_Dashboard
                         // Only the argument AUTOST starts an automatic run; any other argument
                         // ends the process at once, and with no argument the window stays open
                         // without syncing.
-                        if (Param[1].ToString().ToUpper() == "AUTOST")
+                        if (Param[1].ToUpper() == "AUTOST")
                             bAuto = true;
                         else
                             EndProcess(iErrorCode);
@@ -122,15 +122,12 @@ namespace Driver_Dashboard
                         if (dtEnc.Rows[0]["TERVAL"].ToString() == "S")
                             bEncripted = true;
 
-                    CultureInfo cultPT = System.Globalization.CultureInfo.GetCultureInfo("pt");
-
                     cDriver.pAddLog(cDatabase.iSyncTerminal, sLogStamp, GetResourceString("InfMsg_ReadingInfo"), "", "", cDatabase.LogStatus.info, 0, cDatabase.iLogType, ref sMsg);
                     String sSelectSQL = "";
                     String sExceptionText = "";
                     try
                     {
                         /**** .:COMUNICATION PROCESS:. ****/
-                        String sConfigValue = "";
                         int iBackupConnection = 2;
 
                         foreach (DataRow drTable in cDriver.dtTableDefs.Rows)
@@ -237,10 +234,8 @@ namespace Driver_Dashboard
             // pLoadData runs the export query of one table and copies every row into the back
             // office as batched delete and insert scripts; it does not throw, errors come back
             // through sMsg.
-            String sAuxFromSQLDB="";
             Int32 iBlockSQLIn = 0, iBlockSQLFrom = 0, iCountRecs = 1;
             string sMainSelect = "";
-            Boolean bBorded = false;
 
             OdbcDataReader drODBC = null;
             OleDbDataReader drOLDB = null;
@@ -256,7 +251,6 @@ namespace Driver_Dashboard
                 iCountRecs = 1;
                 sMainSelect = "";
                 sMsg = "";
-                bBorded = false;
 
                 //Retira as chavetas necessárias dos SQL's (Para repetir o SQL)
                 sSelectSQL = cDriver.pCheckSQLLoop(sSelectSQL, ref iBlockSQLIn, ref iBlockSQLFrom);
@@ -313,15 +307,6 @@ namespace Driver_Dashboard
                     }
 
 
-                    List<DataColumn> lstKeys = new List<DataColumn>();
-
-                    // A CFGNRecsCache of 0 or one that does not convert to a number falls back to
-                    // 50000.
-                    int iBlockTmpSelect = cConversions.sysStringToInt(cDatabase.pGetParValue("CFGNRecsCache"));
-                    if (iBlockTmpSelect == 0)
-                        iBlockTmpSelect = 50000;
-                    int iCountTmpSelect = 0;
-                    int icountUpdt = 0;
                     Int32 iMaxLenMemoField = 0;
 
                     String sInsertSql = cDatabase.pConstruct_INSERT_SQL(cDatabase.dvFieldsFromTable, sTableID, ref iMaxLenMemoField, false, false, true, true);
@@ -998,8 +983,7 @@ namespace Driver_Dashboard
         {
             // FindResource throws when the key is not found in any loaded dictionary, so every key
             // used must exist in the merged language files.
-            string resourceValue = (string)Driver_Dashboard.App.Current.FindResource(sResourceName);
-            return resourceValue;
+            return (string)Driver_Dashboard.App.Current.FindResource(sResourceName);
         }
         /*
          * Seleciona o Idioma da interface do Driver !!

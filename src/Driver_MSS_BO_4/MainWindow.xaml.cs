@@ -79,7 +79,7 @@ namespace Driver_MSS_BO_4
 
                         // Any first argument other than AUTO, in any letter case, ends the process
                         // at once with the current error code.
-                        if (sArgv[1].ToString().ToUpper() == "AUTO")
+                        if (sArgv[1].ToUpper() == "AUTO")
                             bAuto = true;
                         else
                             //Saír
@@ -201,7 +201,6 @@ namespace Driver_MSS_BO_4
                         cAppUtils.sMSETA.AppendLine(dtQry.Rows[0][0].ToString());
                     }
 
-                    dtQry = null;
                     dtQry = MSSDatabase.cDatabase.BO_RunQryWithResult("SELECT TDSQLText FROM BOERPTableDefs WHERE TDVersion = 'MS50' AND TDTableID = 'EST' AND TDERP = " + MSSDatabase.cDatabase.pGetParValue("CFGERPCode") + " AND TDNSQL = 99", out sMsg);
                     if (sMsg != "") throw new Exception(sMsg);
                     if (dtQry != null && dtQry.Rows.Count > 0)
@@ -209,7 +208,6 @@ namespace Driver_MSS_BO_4
                         cAppUtils.sMSEST.AppendLine(dtQry.Rows[0][0].ToString());
                     }
 
-                    dtQry = null;
                     dtQry = MSSDatabase.cDatabase.BO_RunQryWithResult("SELECT TDSQLText FROM BOERPTableDefs WHERE TDVersion = 'MS50' AND TDTableID = 'OBJ' AND TDERP = " + MSSDatabase.cDatabase.pGetParValue("CFGERPCode") + " AND TDNSQL = 99", out sMsg);
                     if (sMsg != "") throw new Exception(sMsg);
 
@@ -217,8 +215,6 @@ namespace Driver_MSS_BO_4
                     {
                         cAppUtils.sMSOBJ.AppendLine(dtQry.Rows[0][0].ToString());
                     }
-
-                    dtQry = null;
 
                     string sMSETA = "";
                     string sMSEST = "";
@@ -241,10 +237,8 @@ namespace Driver_MSS_BO_4
 
                     if (sSelect != "")
                     {
-                        DataTable dtRes = new DataTable();
-
                         cAppUtils.LastSelect = sSelect; sLastSQL = sSelect;
-                        dtRes = MSSDatabase.cDatabase.ERP_LoadInfo(sSelect, ref sMSG);
+                        DataTable dtRes = MSSDatabase.cDatabase.ERP_LoadInfo(sSelect, ref sMSG);
                         if (sMSG != "") throw new System.Exception(sMSG);
 
                         // The delete runs only when the ERP query returns a table, so a failed
@@ -298,10 +292,8 @@ namespace Driver_MSS_BO_4
 
                     if (sSelectEST != "")
                     {
-                        DataTable dtRes = new DataTable();
-
                         cAppUtils.LastSelect = sSelectEST; sLastSQL = sSelectEST;
-                        dtRes = MSSDatabase.cDatabase.ERP_LoadInfo(sSelectEST, ref sMSG);
+                        DataTable dtRes = MSSDatabase.cDatabase.ERP_LoadInfo(sSelectEST, ref sMSG);
                         if (sMSG != "") throw new System.Exception(sMSG);
 
                         if (dtRes != null)
@@ -350,10 +342,8 @@ namespace Driver_MSS_BO_4
 
                     if (sSelectOBJ != "")
                     {
-                        DataTable dtRes = new DataTable();
-
                         cAppUtils.LastSelect = sSelectOBJ; sLastSQL = sSelectOBJ;
-                        dtRes = MSSDatabase.cDatabase.ERP_LoadInfo(sSelectOBJ, ref sMSG);
+                        DataTable dtRes = MSSDatabase.cDatabase.ERP_LoadInfo(sSelectOBJ, ref sMSG);
                         if (sMSG != "") throw new System.Exception(sMSG);
 
                         // Unlike sales and statistics, targets are deleted only when the ERP
@@ -421,7 +411,7 @@ namespace Driver_MSS_BO_4
                 sMSG = ex1.Message;
                 // An exception with an empty message still leaves a readable error in the list and
                 // in sMsgError.
-                if (sMSG == "") sMSG = "ERROR TO synchronized".ToUpper() + " " + sMSG;
+                if (sMSG == "") sMSG = "ERROR TO SYNCHRONIZED" + " " + sMSG;
 
                 syncrlb.Items.Add(sMsg);
                 cAppUtils.sMsgError = sMSG;
@@ -650,7 +640,6 @@ namespace Driver_MSS_BO_4
         /// </summary>
         private static string pCheckSpecialCalc_CalcDesc(string sValue)
         {
-            string sRet = "";
             int iCount = cStrings.sysStringCount(sValue, "+") + 1;
 
             string sDesc = sValue.Replace(",", ".");
@@ -661,9 +650,7 @@ namespace Driver_MSS_BO_4
 
             dDescont = 100 - (dDescont * 100);
 
-            sRet = Math.Round(dDescont, 2).ToString();
-
-            return sRet;
+            return Math.Round(dDescont, 2).ToString();
         }
 
         /// <summary>

@@ -48,11 +48,9 @@ namespace Driver_MSS_BO_4
 
         public static string GetResourceString(string sResourceName)
         {
-            String ret;
             // The cast throws if the resource is not a string, and FindResource throws if the key
             // is not found.
-            ret = (String)Application.Current.FindResource(sResourceName);
-            return ret;
+            return (String)Application.Current.FindResource(sResourceName);
         }
 
         /// <summary>
