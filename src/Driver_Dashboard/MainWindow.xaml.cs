@@ -921,8 +921,6 @@ namespace Driver_Dashboard
             catch (Exception ee)
             {
                 cDatabase.pWriteException("Loading : " + ee.Message);
-                // Error code 100 marks a failure while loading the configuration.
-                iErrorCode = 100;
                 return false;
             }
         }

@@ -411,7 +411,7 @@ namespace Driver_MSS_BO_4
                 sMSG = ex1.Message;
                 // An exception with an empty message still leaves a readable error in the list and
                 // in sMsgError.
-                if (sMSG == "") sMSG = "ERROR TO SYNCHRONIZED" + " " + sMSG;
+                if (sMSG == "") sMSG = "ERROR TO SYNCHRONIZED " + sMSG;
 
                 syncrlb.Items.Add(sMsg);
                 cAppUtils.sMsgError = sMSG;
